@@ -238,14 +238,13 @@ internal class CaldaLin
                 // in between.
                 if (cap.CaptureState != CaptureState.Capturing) cap.StartRecording();
                 Console.WriteLine("capturing system audio -> " + dir);
-                // Each pass of the reconnect loop starts another rotation thread, and none of them
-                // exit while running stays true, so after reconnects several threads rotate in
-                // parallel.
+                // The rotation thread ends, without rotating again, once its own capture has ended.
                 new System.Threading.Thread(() =>
                 {
                     while (running)
                     {
                         System.Threading.Thread.Sleep(chunkSeconds * 1000);
+                        if (cap.CaptureState != CaptureState.Capturing) break;
                         try { Rotate(cap.WaveFormat); } catch { }
                     }
                 }) { IsBackground = true }.Start();
